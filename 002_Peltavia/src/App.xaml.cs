@@ -46,7 +46,7 @@ namespace Peltavia
             bool createdNew;
             // The named mutex admits one instance; createdNew is false when another process
             // already owns it.
-            var mutex = new Mutex(true, Properties.Resources.APP_SHORT_NAME, out createdNew);
+            var mutex = new Mutex(true, Peltavia.Properties.Resources.APP_SHORT_NAME, out createdNew);
             var ipcSender = new DiIpcMessageSender<string>(createdNew);
 
             // A second instance hands its first argument, such as a sign-in link, to the running
@@ -183,6 +183,9 @@ namespace Peltavia
 
             // すべてのウィンドウが閉じられたとき、アプリケーションを終了する
             this.ShutdownMode = ShutdownMode.OnLastWindowClose;
+
+            // 表示しないメインウィンドウ：ダイアログを閉じてもアプリケーションは終了しない
+            this.MainWindow = new MainWindow();
 
             // ロック/ロック解除を捕捉
             SystemEvents.SessionSwitch += new SessionSwitchEventHandler(this.onSessionSwitch);
@@ -349,7 +352,7 @@ namespace Peltavia
             var deleteSuccess = false;
 
             // Only OK deletes; Cancel returns false, so no restart follows.
-            if (MessageBox.Show(Properties.Resources.MSG_ERR_SETTINGS_LOAD, Properties.Resources.APP_SHORT_NAME, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
+            if (MessageBox.Show(Peltavia.Properties.Resources.MSG_ERR_SETTINGS_LOAD, Peltavia.Properties.Resources.APP_SHORT_NAME, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
             {
                 try
                 {
@@ -360,7 +363,7 @@ namespace Peltavia
                 }
                 catch
                 {
-                    MessageBox.Show(Properties.Resources.MSG_ERR_RESTART + " " + filepath, Properties.Resources.APP_SHORT_NAME, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBox.Show(Peltavia.Properties.Resources.MSG_ERR_RESTART + " " + filepath, Peltavia.Properties.Resources.APP_SHORT_NAME, MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 finally
                 {
@@ -371,7 +374,7 @@ namespace Peltavia
             }
             else
             {
-                MessageBox.Show(Properties.Resources.MSG_CANCEL_RESTART + " " + filepath, Properties.Resources.APP_SHORT_NAME, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(Peltavia.Properties.Resources.MSG_CANCEL_RESTART + " " + filepath, Peltavia.Properties.Resources.APP_SHORT_NAME, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
             return deleteSuccess;

@@ -153,7 +153,7 @@ namespace Peltavia.Model
                 if (newOption != null)
                 {
                     checkResult = newOption.VerifyDownloadOption();
-                    if (checkResult == DiApplicationConstants.DiProcessingResult.None)
+                    if (checkResult == DiApplicationConstants.DiProcessingResult.Success)
                     {
                         //ダウンロード設定をXMLで保存
                         try

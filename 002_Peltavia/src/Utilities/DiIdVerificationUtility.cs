@@ -142,7 +142,7 @@ namespace Peltavia.Utilities
       {
         var serverRequest = new DiServerRequest();
         var diClientIdResult = serverRequest.GetDiClientId(out string cidValue);
-        if (diClientIdResult == DiSelnevelApiResult.OK)
+        if (diClientIdResult == DiApplicationConstants.DiProcessingResult.Success)
         {
           clientId = cidValue;
         }

@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using static Peltavia.Constants.DiApplicationConstants;
 
 namespace Peltavia.View
