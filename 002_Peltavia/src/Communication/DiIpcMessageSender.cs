@@ -37,15 +37,22 @@ namespace Peltavia.Communication
         }
 
         /// <summary>
-        /// 待ち受け中のインスタンスにメッセージを送る。
+        /// 待ち受け中のインスタンスにメッセージを送る。送れなかった場合はログに残す。
         /// </summary>
         public void SendMessage(T message)
         {
-            using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.Out))
+            try
             {
-                client.Connect(connectTimeout);
-                var data = Encoding.UTF8.GetBytes(DiJsonUtility.Serialize(message));
-                client.Write(data, 0, data.Length);
+                using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.Out))
+                {
+                    client.Connect(connectTimeout);
+                    var data = Encoding.UTF8.GetBytes(DiJsonUtility.Serialize(message));
+                    client.Write(data, 0, data.Length);
+                }
+            }
+            catch (Exception exception)
+            {
+                DiLogUtility.WriteLog(DiLogUtility.LogCategory.Error, exception.ToString(), true);
             }
         }
 
