@@ -2,10 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Configuration;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 using Peltavia.Communication;
 using Peltavia.Constants;
@@ -64,6 +68,39 @@ namespace Peltavia.Tests
 
             DiLinkageUtility.SaveTokenCode(tokenCode);
             Assert.Equal(DiApplicationConstants.DiProcessingResult.ErrLinkInvalid, request.RefreshIdToken(refreshed, out _));
+
+            // A reply that carries another nonce than the one sent is refused, and neither its
+            // token nor its token code is kept.
+            var settings = (ApplicationSettingsBase)typeof(DiApplicationConstants).Assembly.GetType("Peltavia.Properties.EnvSettings").GetProperty("Default").GetValue(null);
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var endpoint = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            port.Stop();
+            using (var server = new HttpListener())
+            {
+                server.Prefixes.Add(endpoint);
+                server.Start();
+                var reply = Task.Run(() =>
+                {
+                    var context = server.GetContext();
+                    var body = Encoding.UTF8.GetBytes("{\"idToken\":\"a.b.c\",\"nonce\":\"another\",\"tokenCode\":\"unverified\"}");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                });
+                settings["refreshIdEndpoint"] = endpoint;
+                try
+                {
+                    Assert.Equal(DiApplicationConstants.DiProcessingResult.ErrValidation, request.RefreshIdToken(refreshed, out var unverified));
+                    Assert.Equal(refreshed, unverified);
+                    Assert.Equal(tokenCode, DiLinkageUtility.LoadTokenCode());
+                }
+                finally
+                {
+                    settings.Reload();
+                }
+
+                reply.Wait();
+            }
         }
 
         [Fact]
@@ -122,6 +159,18 @@ namespace Peltavia.Tests
                 Assert.Equal(DiApplicationConstants.DiProcessingResult.Success, request.GetAwsS3Object(credentials, hour + "c1.jpg", defaultPath, cancellation, out var second));
                 Assert.Equal(Path.Combine(folder, "Holiday photo_1.jpg"), second);
             }
+
+            // A file whose size never matches the listed one is neither kept nor recorded.
+            const BindingFlags instance = BindingFlags.Instance | BindingFlags.NonPublic;
+            var processor = new DiDownloadProcessor();
+            typeof(DiDownloadProcessor).GetField("credentials", instance).SetValue(processor, credentials);
+            typeof(DiDownloadProcessor).GetField("cancellationTokenSource", instance).SetValue(processor, new CancellationTokenSource());
+            typeof(DiDownloadProcessor).GetField("downloadData", instance).SetValue(processor, new KeyValuePair<string, DiDownloadData>(user, DiDownloadData.GetDefault()));
+            var truncated = Directory.CreateDirectory(Path.Combine(folder, "truncated")).FullName;
+            var download = typeof(DiDownloadProcessor).GetMethod("downloadObject", instance);
+            Assert.Equal(DiApplicationConstants.DiProcessingResult.ErrDownload, download.Invoke(processor, new object[] { new KeyValuePair<string, long>(hour + "c2.jpg", 100), truncated, new DateTime(2024, 1, 2) }));
+            Assert.Empty(Directory.GetFiles(truncated));
+            Assert.DoesNotContain("c2", DiModelFacade.Instance.GetDownloadData(user).ContentIds);
 
             credentials.SecretAccessKey = "wrong" + credentials.SecretAccessKey;
             Assert.Equal(DiApplicationConstants.DiProcessingResult.ErrServer, request.GetAwsS3ContentLength(credentials, expandKey, out _));

@@ -38,6 +38,12 @@ namespace Peltavia
         private DiNotifyIcon notifyIcon;
 
         /// <summary>
+        /// Set once the exit cleanup has run: at log off or shut down both OnSessionEnding and the
+        /// shutdown that follows it call OnExit.
+        /// </summary>
+        private bool exited;
+
+        /// <summary>
         /// プログラムのエントリポイントです。
         /// </summary>
         [STAThread]
@@ -224,6 +230,13 @@ namespace Peltavia
         {
             base.OnExit(e);
 
+            if (this.exited)
+            {
+                return;
+            }
+
+            this.exited = true;
+
             // 終了処理を呼び出し
             this.notifyIcon?.UnInitialize();
 
@@ -368,8 +381,8 @@ namespace Peltavia
                 finally
                 {
                     // Success is judged by whether the file is gone, so an already-missing file
-                    // also counts.
-                    deleteSuccess = !File.Exists(filepath);
+                    // also counts; with no file name nothing was deleted.
+                    deleteSuccess = !string.IsNullOrEmpty(filepath) && !File.Exists(filepath);
                 }
             }
             else

@@ -213,11 +213,12 @@ namespace Peltavia.Model
         }
 
         /// <summary>
-        /// True for any non-fixed drive, a path starting with a listed folder (case-insensitive),
-        /// or a hidden folder that is not a drive root.
+        /// True for any non-fixed drive, a network share (\\server\share), a path starting with a
+        /// listed folder (case-insensitive), or a hidden folder that is not a drive root.
         /// </summary>
         private bool isProhibitedFolder()
         {
+            if (Path.GetPathRoot(ParentFolder).StartsWith(@"\\")) return true;
             var driveInfo = new DriveInfo(ParentFolder);
             if (driveInfo.DriveType != DriveType.Fixed) return true;
             if(DiApplicationConstants.ProhibitedFolders.Any(x => ParentFolder.ToLower().StartsWith(x.ToLower()))) return true;

@@ -980,7 +980,9 @@ namespace Peltavia.Model
                     // A file counts as received only if the request succeeded and the written size
                     // equals the size listed for the key. When the expand original was found, that
                     // is the expand size. A size mismatch or WarningFilenameFailed deletes the
-                    // file and retries.
+                    // file and retries. Once the retries are used up, a file of the listed size
+                    // is kept under the default name, and a file of another size is deleted and
+                    // the download fails.
                     if ((result == DiApplicationConstants.DiProcessingResult.Success) && (actualFileSize == objectData.Value))
                     {
                         File.SetCreationTimeUtc(outfileName, captureTime.ToUniversalTime());
@@ -1001,7 +1003,7 @@ namespace Peltavia.Model
                             File.Delete(outfileName);
                         }
                     }
-                    else
+                    else if (actualFileSize == objectData.Value)
                     {
                         File.SetCreationTimeUtc(outfileName, captureTime.ToUniversalTime());
                         File.SetLastWriteTimeUtc(outfileName, captureTime.ToUniversalTime());
@@ -1009,6 +1011,11 @@ namespace Peltavia.Model
                         var message = string.Format("ContentId={0}\nFilePath={1}\nFileSize={2}", contentId, outfileName, actualFileSize);
                         DiLogUtility.WriteLog(DiLogUtility.LogCategory.Download, message);
                         downloadSuccess = true;
+                    }
+                    else
+                    {
+                        File.Delete(outfileName);
+                        result = DiApplicationConstants.DiProcessingResult.ErrDownload;
                     }
                 }
                 else if (result == DiApplicationConstants.DiProcessingResult.WarningHttpNotFound)

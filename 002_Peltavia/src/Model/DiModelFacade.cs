@@ -208,6 +208,7 @@ namespace Peltavia.Model
 
                             // メモリ上の情報を更新する。
                             this.downloadOption = newOption;
+                            retValue = true;
                         }
                         catch (Exception ex)
                         {
@@ -216,8 +217,6 @@ namespace Peltavia.Model
                                 ex.ToString(),
                                 true);
                         }
-    
-                        retValue = true;
                     }
                     else 
                     {

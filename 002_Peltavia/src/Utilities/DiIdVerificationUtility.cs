@@ -369,6 +369,7 @@ namespace Peltavia.Utilities
                 verify_success = deformatter.VerifySignature(fHash, fromTokenSignature);
                 if (verify_success)
                 {
+                  myRSA.Dispose();
                   break;
                 }
                 else
@@ -376,8 +377,8 @@ namespace Peltavia.Utilities
                   DiLogUtility.WriteLog(DiLogUtility.LogCategory.GetSelnevelId, "System.Security.Cryptography.RSA PKCS#1 VerifySignature failed.", false);
                 }
               }
-              // This runs only when verification did not succeed; on success the break leaves the
-              // loop before it.
+              // This runs only when verification did not succeed; on success the provider is
+              // released before the break.
               myRSA.Clear();
               myRSA.Dispose();
               myRSA = null;

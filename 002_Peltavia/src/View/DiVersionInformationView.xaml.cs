@@ -47,7 +47,10 @@ namespace Peltavia.View
             {
                 this.Width += width;
                 this.Height += height;
-                this.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                // WindowStartupLocation has no effect once the window is shown, so it is
+                // recentred on the work area here.
+                this.Left = SystemParameters.WorkArea.Left + ((SystemParameters.WorkArea.Width - this.Width) / 2);
+                this.Top = SystemParameters.WorkArea.Top + ((SystemParameters.WorkArea.Height - this.Height) / 2);
             }
         }
 
