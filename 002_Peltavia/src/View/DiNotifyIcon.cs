@@ -374,12 +374,16 @@ namespace Peltavia.View
                         // Exited is raised only when EnableRaisingEvents is true. Without this
                         // line the field would never return to null.
                         this.helpProcess.EnableRaisingEvents = true;
-                        // Exited is raised on a thread-pool thread, not the UI thread.
+                        // Exited is raised on a thread-pool thread, not the UI thread, so the field
+                        // is cleared on the dispatcher, where the menu handlers read it.
                         this.helpProcess.Exited += (object senderObject, EventArgs eventArgs) =>
                         {
-                            // 用済みだが終了させてからnullにする
-                            this.helpProcess.Dispose();
-                            this.helpProcess = null;
+                            System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                            {
+                                // 用済みだが終了させてからnullにする
+                                this.helpProcess.Dispose();
+                                this.helpProcess = null;
+                            });
                         };
                     }
                     else
