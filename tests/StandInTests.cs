@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Configuration;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
