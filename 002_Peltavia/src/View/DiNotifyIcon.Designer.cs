@@ -11,7 +11,7 @@ namespace Peltavia.View
 
         private System.Windows.Forms.ContextMenuStrip contextMenuStrip;
 
-        private System.Windows.Forms.ToolStripMenuItem existMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem exitMenuItem;
 
         private System.Windows.Forms.ToolStripMenuItem downloadMenuItem;
 
@@ -86,7 +86,7 @@ namespace Peltavia.View
             this.helpMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.aboutMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator3 = new System.Windows.Forms.ToolStripSeparator();
-            this.existMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.exitMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.contextMenuStrip.SuspendLayout();
 
             // 
@@ -109,7 +109,7 @@ namespace Peltavia.View
                     this.helpMenuItem,
                     this.aboutMenuItem,
                     this.toolStripSeparator3,
-                    this.existMenuItem,
+                    this.exitMenuItem,
                 });
             this.contextMenuStrip.Name = "contextMenuStrip";
             this.contextMenuStrip.ShowImageMargin = false;
@@ -164,10 +164,10 @@ namespace Peltavia.View
             resources.ApplyResources(this.toolStripSeparator3, "toolStripSeparator3");
 
             // 
-            // existMenuItem
+            // exitMenuItem
             // 
-            this.existMenuItem.Name = "existMenuItem";
-            resources.ApplyResources(this.existMenuItem, "existMenuItem");
+            this.exitMenuItem.Name = "exitMenuItem";
+            resources.ApplyResources(this.exitMenuItem, "exitMenuItem");
             this.contextMenuStrip.ResumeLayout(false);
         }
 

@@ -110,7 +110,7 @@ namespace Peltavia.View
             this.loginItem.Click += this.onLinkClick;
             this.helpMenuItem.Click += this.onHelpClick;
             this.aboutMenuItem.Click += this.onAboutClick;
-            this.existMenuItem.Click += this.onExitClick;
+            this.exitMenuItem.Click += this.onExitClick;
 
             // ドロップダウンの文字列を設定
             this.downloadMenuItem.Text = Resources.MENU_DOWNLOAD;
@@ -118,7 +118,7 @@ namespace Peltavia.View
             this.loginItem.Text = Resources.MENU_LOGIN;
             this.helpMenuItem.Text = Resources.MENU_HELP;
             this.aboutMenuItem.Text = Resources.MENU_ABOUT;
-            this.existMenuItem.Text = Resources.MENU_EXIT;
+            this.exitMenuItem.Text = Resources.MENU_EXIT;
         }
 
         /// <summary>
@@ -193,7 +193,7 @@ namespace Peltavia.View
             this.animationTimer.Tick -= this.onTimerTick;
 
             // ドロップダウンの選択時処理を解除
-            this.existMenuItem.Click -= this.onExitClick;
+            this.exitMenuItem.Click -= this.onExitClick;
             this.aboutMenuItem.Click -= this.onAboutClick;
             this.helpMenuItem.Click -= this.onHelpClick;
             this.loginItem.Click -= this.onLinkClick;
@@ -725,7 +725,7 @@ namespace Peltavia.View
             this.loginItem.Enabled = false;
             this.helpMenuItem.Enabled = false;
             this.aboutMenuItem.Enabled = false;
-            this.existMenuItem.Enabled = false;
+            this.exitMenuItem.Enabled = false;
         }
 
         /// <summary>
@@ -747,7 +747,7 @@ namespace Peltavia.View
                 this.loginItem.Enabled = true;
                 this.helpMenuItem.Enabled = true;
                 this.aboutMenuItem.Enabled = true;
-                this.existMenuItem.Enabled = true;
+                this.exitMenuItem.Enabled = true;
             }
         }
 
