@@ -240,7 +240,6 @@ namespace Peltavia.Model
                 
                 DiServerRequest diServerRequest = new DiServerRequest();
 
-                result = DiApplicationConstants.DiProcessingResult.Success;
                 if (string.IsNullOrEmpty(DiLinkageUtility.LoadTokenCode())) {
                     result = diServerRequest.getTokenCode(DiLinkageUtility.LoadCodeVerifier());
                     switch (result)
@@ -299,7 +298,7 @@ namespace Peltavia.Model
                             break;
                         }
 
-                        if ((int)result == (int)DiApplicationConstants.DiProcessingResult.Success)
+                        if (result == DiApplicationConstants.DiProcessingResult.Success)
                         {
                             var userId = DiIdVerificationUtility.ParseUserUUID(this.idToken);
                             if (!string.IsNullOrEmpty(userId))
@@ -324,12 +323,12 @@ namespace Peltavia.Model
                             }
                         }
 
-                        if ((int)result == (int)DiApplicationConstants.DiProcessingResult.Success)
+                        if (result == DiApplicationConstants.DiProcessingResult.Success)
                         {
                             result = this.tryDownloadNewImage();
                             // 設定情報更新
                             downloadOption = DiModelFacade.Instance.CurrentDownloadOption();
-                            if ((int)result == (int)DiApplicationConstants.DiProcessingResult.Success)
+                            if (result == DiApplicationConstants.DiProcessingResult.Success)
                             {
                                 // 再確認のためにさらにリトライする。
 
@@ -357,7 +356,7 @@ namespace Peltavia.Model
                                         retryCount += 1;
                                      DiLogUtility.WriteLog(DiLogUtility.LogCategory.RetryCheckImage, string.Format("RetryCount={0}", retryCount));
                                         result = tryDownloadNewImage();
-                                        if ((int)result == (int)DiApplicationConstants.DiProcessingResult.Success)
+                                        if (result == DiApplicationConstants.DiProcessingResult.Success)
                                         {
                                             downloadZeroCount = 0;
                                         }
@@ -389,7 +388,7 @@ namespace Peltavia.Model
                     finally
                     {
                         // state更新
-                        if ((int)DiApplicationConstants.DiProcessingResult.Success == (int)result)
+                        if (DiApplicationConstants.DiProcessingResult.Success == result)
                         {
                             RequestChangeState?.Invoke(this, new StateEventArgs(DiApplicationConstants.DiApplicationStatus.Standby));
                         }
@@ -457,7 +456,6 @@ namespace Peltavia.Model
         /// </summary>
         public void ClearCredentials()
         {
-            this.credentials = null;
             this.credentials = new DiAwsCredentials();
             this.idToken = null;
         }
@@ -520,7 +518,7 @@ namespace Peltavia.Model
             this.idToken = null;
 
             Tuple<string, bool> id;
-            Tuple<string, bool> id_;
+            Tuple<string, bool> idAfterRefresh;
             do
             {
                 id = DiModelFacade.Instance.CurrentIdToken();
@@ -534,8 +532,8 @@ namespace Peltavia.Model
                     return result;
                 }
 
-                id_ = DiModelFacade.Instance.CurrentIdToken();
-            } while (!id.Item1.Equals(id_.Item1));
+                idAfterRefresh = DiModelFacade.Instance.CurrentIdToken();
+            } while (!id.Item1.Equals(idAfterRefresh.Item1));
 
             // 最新のidTokenだった場合のみ保存成功
             if (!DiModelFacade.Instance.TryUpdateIdToken(this.idToken))
@@ -622,7 +620,7 @@ namespace Peltavia.Model
 
             // Only a Success listing leads to downloads. An empty candidate list becomes
             // DownloadZero.
-            if ((int)result == (int)DiApplicationConstants.DiProcessingResult.Success)
+            if (result == DiApplicationConstants.DiProcessingResult.Success)
             {
                 if ((null != newObjects) && newObjects.Any())
                 {
@@ -662,7 +660,7 @@ namespace Peltavia.Model
                                 {
                                     result = this.serverRequest.GetAwsS3ContentLength(this.credentials, expandOriginalKey, out long expandOriginalSize);
 
-                                    if ((int)result == (int)DiApplicationConstants.DiProcessingResult.Success)
+                                    if (result == DiApplicationConstants.DiProcessingResult.Success)
                                     {
                                         objectKey = expandOriginalKey;
                                         objectSize = expandOriginalSize;
@@ -733,7 +731,7 @@ namespace Peltavia.Model
                         }
                         result = this.createDownloadFolder(captureTime, sortationRuleList, out List<string> downloadFolderList);
 
-                        if ((int)result != (int)DiApplicationConstants.DiProcessingResult.Success)
+                        if (result != DiApplicationConstants.DiProcessingResult.Success)
                         {
                             break;
                         }
@@ -772,14 +770,14 @@ namespace Peltavia.Model
                             if (this.credentials.Expiration < DateTime.Now.AddSeconds(timeToKeepCredentials).ToIntervalSince1970())
                             {
                                 result = this.refreshIdToken();
-                                if ((int)result != (int)DiApplicationConstants.DiProcessingResult.Success)
+                                if (result != DiApplicationConstants.DiProcessingResult.Success)
                                 {
                                     abortFlag = true;
                                     break;
                                 }
 
                                 result = this.getCredentials();
-                                if ((int)result != (int)DiApplicationConstants.DiProcessingResult.Success)
+                                if (result != DiApplicationConstants.DiProcessingResult.Success)
                                 {
                                     abortFlag = true;
                                     break;
@@ -845,7 +843,7 @@ namespace Peltavia.Model
                 return result;
             }
 
-            if ((int)result == (int)DiApplicationConstants.DiProcessingResult.Success)
+            if (result == DiApplicationConstants.DiProcessingResult.Success)
             {
                 if (deviceIdList.Any())
                 {
@@ -881,7 +879,7 @@ namespace Peltavia.Model
                 }
             }
 
-            if ((int)result == (int)DiApplicationConstants.DiProcessingResult.Success)
+            if (result == DiApplicationConstants.DiProcessingResult.Success)
             {
                 foreach (string deviceId in deviceIdList)
                 {
@@ -1308,10 +1306,10 @@ namespace Peltavia.Model
         private bool enoughFreeSpace(long fileSize)
         {
             // ダウンロードパスの空き容量を確認する。
-            var downloadDriver = new DriveInfo(Path.GetPathRoot(this.downloadOption.ParentFolder));
+            var downloadDrive = new DriveInfo(Path.GetPathRoot(this.downloadOption.ParentFolder));
 
             // ローカルの空き容量の残量チェック
-            if (downloadDriver.AvailableFreeSpace > DiApplicationConstants.FreeSpaceThreshold + fileSize)
+            if (downloadDrive.AvailableFreeSpace > DiApplicationConstants.FreeSpaceThreshold + fileSize)
             {
                 return true; // 十分であるとき：true
             }
