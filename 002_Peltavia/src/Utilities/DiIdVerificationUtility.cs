@@ -59,8 +59,8 @@ namespace Peltavia.Utilities
       {
         _ = Task.Run(() => {
 
-          var task = new DiServerRequest();
-          task.GetPublicKeys(out jsonKeys);
+          var serverRequest = new DiServerRequest();
+          serverRequest.GetPublicKeys(out jsonKeys);
 
           // This is set only after GetPublicKeys returns, so once it is true the key list will not
           // change any more.
@@ -336,7 +336,6 @@ namespace Peltavia.Utilities
               // 4) Validate Signature (RS256)
               var rsaModulus = item.n;
               var rsaExponent = item.e;
-              var rsaKeyType = item.kty;
               // 5) Create RSAParameters Object
               // 5-1) Create RSACryptoServiceProvider
               var myRSA = new RSACryptoServiceProvider();
