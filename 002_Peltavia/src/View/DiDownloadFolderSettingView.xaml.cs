@@ -83,11 +83,11 @@ namespace Peltavia.View
 
         private void DiDownloadFolderSettingView_Loaded(object sender, EventArgs e)
         {
-            bool up = Utilities.DiWindowNativeAPIUtility.GetDiffWindowSize(
+            bool enlarged = Utilities.DiWindowNativeAPIUtility.GetDiffWindowSize(
                 Utilities.DiWindowNativeAPIUtility.GetForegroundWindow(),
                 out int width,
                 out int height);
-            if (up)
+            if (enlarged)
             {
                 this.Width += width;
                 this.Height += height;

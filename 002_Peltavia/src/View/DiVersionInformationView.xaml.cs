@@ -39,11 +39,11 @@ namespace Peltavia.View
         {
             // Only when the helper reports a size difference is the window enlarged and recentred;
             // otherwise the XAML size and owner-centred placement stay.
-            bool up = Utilities.DiWindowNativeAPIUtility.GetDiffWindowSize(
+            bool enlarged = Utilities.DiWindowNativeAPIUtility.GetDiffWindowSize(
                 Utilities.DiWindowNativeAPIUtility.GetForegroundWindow(),
                 out int width,
                 out int height);
-            if (up)
+            if (enlarged)
             {
                 this.Width += width;
                 this.Height += height;
