@@ -260,8 +260,6 @@ namespace Peltavia.Model
                 // produced null. An empty key or a null value is refused too.
                 if (newData.Value != null && !string.IsNullOrEmpty(newData.Key) && this.downloadData != null)
                 {
-                    bool result = false;
-
                     if (this.downloadData.ContainsKey(newData.Key))
                     {
                         // The dictionary is changed before saving and stays changed when
@@ -276,9 +274,7 @@ namespace Peltavia.Model
 
                     // Every update rewrites the whole record file, so the cost grows with the
                     // number of entries.
-                    result = this.saveDownloadData();
-                
-                    retValue = result;
+                    retValue = this.saveDownloadData();
                 }
             }
 
